@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using Cinch;
+using MEFedMVVM.ViewModelLocator;
+using System.Management;
+using System.ServiceProcess;
+using Infusion.CommonUtilities.WPF;
+
+namespace InfusionServiceStatusWPF
+{
+    /// <summary>
+    /// Interaction logic for EditPortsWindow.xaml
+    /// </summary>
+    public partial class EditPortsWindow : Window
+    {
+        /// <summary>
+        /// Code-behind holds no logic. The view model is supplied by the MEFedMVVM locator under
+        /// the name "EditPortsViewModel".
+        /// </summary>
+        public EditPortsWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
