@@ -4,7 +4,6 @@ using Cinch;
 using MEFedMVVM.ViewModelLocator;
 using System.Management;
 using System.ServiceProcess;
-using Infusion.CommonUtilities.WPF;
 
 namespace InfusionServiceStatusWPF
 {

@@ -5,7 +5,6 @@ using MEFedMVVM.ViewModelLocator;
 using System.Management;
 using System.ServiceProcess;
 using System.Net.Sockets;
-using Infusion.CommonUtilities.WPF;
 
 namespace InfusionServiceStatusWPF
 {

@@ -12,7 +12,6 @@ using Infusion.CommonUtilities.Helpers;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Configuration;
-using InfusionServiceStatusWPF.Views;
 using System.IO;
 using System.Windows;
 using Infusion.DataObjects;
