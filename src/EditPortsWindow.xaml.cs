@@ -13,8 +13,8 @@ namespace InfusionServiceStatusWPF
     public partial class EditPortsWindow : Window
     {
         /// <summary>
-        /// Code-behind holds no logic. The view model is supplied by the MEFedMVVM locator under
-        /// the name "EditPortsViewModel".
+        /// Code-behind holds no logic. The view model is the one handed to
+        /// IUIVisualizerService.ShowDialog, which sets it as the DataContext.
         /// </summary>
         public EditPortsWindow()
         {
