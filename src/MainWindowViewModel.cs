@@ -803,8 +803,12 @@ namespace InfusionServiceStatusWPF
                         // code that checks the registry, above may throw an exception.
                     }
 
-                    // The answer is read but no restart is started from here.
+                    // On Yes, restart the service as after a port change, or start it if it is stopped.
                     var result = _messageBoxService.ShowYesNo(string.Format("The change will only take affect after the Infusion Service has been restarted." + Environment.NewLine + "Do this now?"), CustomDialogIcons.Question);
+                    if (result == CustomDialogResults.Yes && this.CanExecuteRestartServiceCommand)
+                        this.RestartServiceCommand.Execute(true);
+                    else if (result == CustomDialogResults.Yes && this.CanExecuteStartServiceCommand)
+                        this.StartServiceCommand.Execute(true);
                 }
             }
         }
