@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Net;
 using System.Net.Sockets;
-using InfusionServiceStatusWPF;
 using Xunit;
 using DOInfService = InfusionServiceStatusWPF.MainWindowViewModel.DOInfService;
 
