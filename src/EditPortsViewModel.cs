@@ -188,6 +188,11 @@ namespace InfusionServiceStatusWPF
                                     }
                                 }
                             }
+                            // One service can't use a port for both TCP and HTTP, so the value the
+                            // HTTP field holds is taken too.
+                            int httpPort;
+                            if (!broken && int.TryParse(vm.HTTP.DataValue, out httpPort))
+                                broken = httpPort == port;
                             // The machine-wide listener check runs only when no other service
                             // claims the port.
                             if (!broken)
@@ -206,8 +211,8 @@ namespace InfusionServiceStatusWPF
                     {
                         EditPortsViewModel vm = obj.ParentViewModel as EditPortsViewModel;
                         int port;
-                        // This matches the TCP rule but compares against the current HTTP port. A
-                        // new HTTP value equal to this same service's TCP port is not caught here.
+                        // This matches the TCP rule but compares against the current HTTP port and
+                        // the value the TCP field holds.
                         if (int.TryParse(obj.DataValue, out port) && vm.CurrentInfService.PortHTTP != port)
                         {
                             foreach (MainWindowViewModel.DOInfService service in vm.Services)
@@ -221,6 +226,9 @@ namespace InfusionServiceStatusWPF
                                     }
                                 }
                             }
+                            int tcpPort;
+                            if (!broken && int.TryParse(vm.TCP.DataValue, out tcpPort))
+                                broken = tcpPort == port;
                             if (!broken)
                                 broken = !CheckAvailableServerPort(port);
                         }

@@ -76,6 +76,20 @@ namespace InfusionServiceStatusWPF.Tests
         }
 
         [Fact]
+        public void TheTwoFieldsMayNotHoldTheSamePort()
+        {
+            var viewModel = OpenDialog();
+
+            viewModel.HTTP.DataValue = _service.PortTCP.ToString();
+            Assert.Equal(NotAvailable, viewModel.HTTP["DataValue"]);
+            Assert.False(viewModel.OKCommand.CanExecute(null));
+
+            viewModel.HTTP.DataValue = "23456";
+            viewModel.TCP.DataValue = "23456";
+            Assert.Equal(NotAvailable, viewModel.TCP["DataValue"]);
+        }
+
+        [Fact]
         public void APortThatAListenerHoldsIsRefusedUnlessItIsTheServicesOwn()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
