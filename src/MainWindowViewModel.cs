@@ -140,15 +140,19 @@ namespace InfusionServiceStatusWPF
         /// <summary>
         /// Fires on a thread-pool thread every second. The collection is rebuilt only when it is
         /// empty; otherwise only statuses are refreshed, so services installed later are not added
-        /// while the list still has entries.
+        /// while the list still has entries. The bound collection is checked and filled on the UI
+        /// dispatcher, so overlapping ticks can't both fill it.
         /// </summary>
         void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (this.InfusionServices == null ||
-                this.InfusionServices.Count <= 0)
+            _dispatcher.Invoke(new System.Action(() =>
             {
-                GetServices(this.InfusionServices);
-            }
+                if (this.InfusionServices == null ||
+                    this.InfusionServices.Count <= 0)
+                {
+                    GetServices(this.InfusionServices);
+                }
+            }));
             UpdateServicesStatus();
         }
 
@@ -276,9 +280,9 @@ namespace InfusionServiceStatusWPF
         }
 
         /// <summary>
-        /// Busy-waits with no delay or timeout, polling until the service reports Stopped. If it
-        /// never stops, the UI thread stays blocked. SelectedService.Status is not updated after
-        /// Start; the timer picks it up later.
+        /// Waits on the UI thread for up to 30 seconds for the service to report Stopped; a service
+        /// that doesn't stop in that time is reported as an error and is not started.
+        /// SelectedService.Status is not updated after Start; the timer picks it up later.
         /// </summary>
         private void ExecuteRestartServiceCommand()
         {
@@ -287,13 +291,9 @@ namespace InfusionServiceStatusWPF
                 ServiceController service = this.FindService(this.SelectedService.ServiceName);
                 service.Stop();
 
-                // Refresh is needed because ServiceController caches Status; without it the loop
-                // would never see the change.
-                while (service.Status != ServiceControllerStatus.Stopped)
-                {
-                    this.SelectedService.Status = service.Status;
-                    service.Refresh();
-                }
+                // WaitForStatus refreshes the cached Status itself and throws when the time runs
+                // out.
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
 
                 service.Start();
             }
@@ -597,8 +597,8 @@ namespace InfusionServiceStatusWPF
 
         private void SetupSQLServersBackgroundWorker()
         {
-            // Runs on a worker thread, yet it sets CurrentSQLServer and adds to
-            // AvailableSQLServers, which are bound properties.
+            // Runs on a worker thread. It sets CurrentSQLServer there, while the placeholder goes
+            // into the bound AvailableSQLServers on the UI dispatcher.
             this.bgWorkerSQLServers.DoWork += (s, e) =>
             {
                 try
@@ -617,7 +617,7 @@ namespace InfusionServiceStatusWPF
                 }
 
                 // Populate the AvailableSQLServers Collection
-                this.AvailableSQLServers.Add("Browsing for SQL Servers ...");
+                _dispatcher.Invoke(new System.Action(() => this.AvailableSQLServers.Add("Browsing for SQL Servers ...")));
 
                 e.Result = GetInfusionSQLInstanceConnections();
             };
@@ -692,9 +692,11 @@ namespace InfusionServiceStatusWPF
                 if (RegQueryValueEx(regKeyHandle, valueName, 0, out lpType, lpData, ref lpcbData) == 0)
                 {
                     var encode = new UnicodeEncoding();
+                    RegCloseKey(regKeyHandle);
                     // Split the null separated list of DB instances.
                     return encode.GetString(lpData).Trim((Char)0).Split((Char)0);
                 }
+                RegCloseKey(regKeyHandle);
             }
             return null;
         }
@@ -891,23 +893,24 @@ namespace InfusionServiceStatusWPF
             // string literal.
             var escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             WqlObjectQuery wqlObjectQuery = new WqlObjectQuery(string.Format("SELECT * FROM Win32_Service WHERE Name = '{0}'", escapedName));
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(wqlObjectQuery);
-            ManagementObjectCollection retObjectCollection = searcher.Get();
-
-            foreach (ManagementObject retObject in retObjectCollection)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(wqlObjectQuery))
+            using (ManagementObjectCollection retObjectCollection = searcher.Get())
             {
-                var path = retObject.GetPropertyValue("PathName").ToString();
-
-                // A quoted PathName loses its first and last characters. An unquoted path that has
-                // arguments after it is returned as it stands.
-                if (path.StartsWith("\""))
+                foreach (ManagementObject retObject in retObjectCollection)
                 {
-                    path = path.Remove(0, 1);
-                    path = path.Remove(path.Length - 1, 1);
-                }
+                    var path = retObject.GetPropertyValue("PathName").ToString();
 
-                // Returns the path of the first match only; null if no service has that name.
-                return path;
+                    // A quoted PathName loses its first and last characters. An unquoted path that has
+                    // arguments after it is returned as it stands.
+                    if (path.StartsWith("\""))
+                    {
+                        path = path.Remove(0, 1);
+                        path = path.Remove(path.Length - 1, 1);
+                    }
+
+                    // Returns the path of the first match only; null if no service has that name.
+                    return path;
+                }
             }
 
             return null;
