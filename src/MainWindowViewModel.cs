@@ -86,10 +86,10 @@ namespace InfusionServiceStatusWPF
         #region Constructor
 
         [ImportingConstructor]
-        public MainWindowViewModel(IMessageBoxService mService, IUIVisualizerService uService)
+        public MainWindowViewModel(IMessageBoxService messageBoxService, IUIVisualizerService uiVisualizerService)
         {
-            _messageBoxService = mService;
-            _uiVisualizerService = uService;
+            _messageBoxService = messageBoxService;
+            _uiVisualizerService = uiVisualizerService;
 
             _uiVisualizerService.Register("EditPortsWindow", typeof(EditPortsWindow));
 
