@@ -781,14 +781,13 @@ namespace InfusionServiceStatusWPF
                     // database is in the InfusionService.config file.
                     try
                     {
-                        var path = RegistryHelper.ReadRegistryKeyValue(Registry.LocalMachine, @"System\CurrentControlSet\Services\" + _SERVICENAME, "ImagePath");
+                        var path = RegistryHelper.ReadRegistryKeyValue(Registry.LocalMachine, @"System\CurrentControlSet\Services\" + _SERVICENAME, "ImagePath") as string;
 
-                        if (path is string &&
-                            !string.IsNullOrWhiteSpace(path as string))
+                        if (!string.IsNullOrWhiteSpace(path))
                         {
                             // Remove the service.exe part and the leading '\'
-                            path = (path as string).Substring(0, (path as string).LastIndexOf("\\")).Remove(0, 1);
-                            var configFilePath = Path.Combine(path as string, @"InfusionService.config");
+                            path = path.Substring(0, path.LastIndexOf("\\")).Remove(0, 1);
+                            var configFilePath = Path.Combine(path, @"InfusionService.config");
 
                             FileInfo fi = new FileInfo(configFilePath);
 
