@@ -334,7 +334,7 @@ namespace InfusionServiceStatusWPF
                     this.SetAndSaveServicePorts(viewModel.CurrentInfService);
 
                     // Ask to restart the service
-                    if (_messageBoxService.ShowYesNo(string.Format("The Infusion Service must be restarted for this to take effect." + Environment.NewLine + "Restart the service now?"), CustomDialogIcons.Question) == CustomDialogResults.Yes)
+                    if (_messageBoxService.ShowYesNo("The Infusion Service must be restarted for this to take effect." + Environment.NewLine + "Restart the service now?", CustomDialogIcons.Question) == CustomDialogResults.Yes)
                     {
                         // The Restart Service command is only enabled if the Service is currently running, so, check the CanExecute
                         // property for this Restart command and if we cannot execut this command, then just Start the service.
@@ -805,7 +805,7 @@ namespace InfusionServiceStatusWPF
                     }
 
                     // On Yes, restart the service as after a port change, or start it if it is stopped.
-                    var result = _messageBoxService.ShowYesNo(string.Format("The change will only take affect after the Infusion Service has been restarted." + Environment.NewLine + "Do this now?"), CustomDialogIcons.Question);
+                    var result = _messageBoxService.ShowYesNo("The change will only take affect after the Infusion Service has been restarted." + Environment.NewLine + "Do this now?", CustomDialogIcons.Question);
                     if (result == CustomDialogResults.Yes && this.CanExecuteRestartServiceCommand)
                         this.RestartServiceCommand.Execute(true);
                     else if (result == CustomDialogResults.Yes && this.CanExecuteStartServiceCommand)
@@ -822,14 +822,6 @@ namespace InfusionServiceStatusWPF
         /// </summary>
         private void GetServices(ObservableCollection<DOInfService> services)
         {
-            // The selected name is stored here but is not used later in this method.
-            var selectedService = string.Empty;
-
-            if (this.SelectedService != null)
-            {
-                selectedService = this.SelectedService.ServiceName;
-            }
-
             ServiceController[] myServices = System.ServiceProcess.ServiceController.GetServices();
             foreach (ServiceController s in myServices)
             {
@@ -882,8 +874,7 @@ namespace InfusionServiceStatusWPF
         private ServiceController FindService(string serviceName)
         {
             ServiceController[] myServices = System.ServiceProcess.ServiceController.GetServices();
-            var service = myServices.FirstOrDefault(x => x.ServiceName.Equals(serviceName));
-            return service;
+            return myServices.FirstOrDefault(x => x.ServiceName.Equals(serviceName));
         }
 
         private static string GetPathOfService(string serviceName)
