@@ -22,7 +22,7 @@ namespace InfusionServiceStatusWPF
         /// the wrapper's ParentViewModel, not through captured state.
         /// </summary>
         private static SimpleRule _emptyRule = null;
-        private static SimpleRule _validRangeRule = null;
+        private static SimpleRule _validTcpRangeRule = null;
         private static SimpleRule _validHttpRangeRule = null;
         private static SimpleRule _tcpPortAvailableRule = null;
         private static SimpleRule _httpPortAvailableRule = null;
@@ -107,7 +107,7 @@ namespace InfusionServiceStatusWPF
             
             TCP.AddRule(_emptyRule);
             HTTP.AddRule(_emptyRule);
-            TCP.AddRule(_validRangeRule);
+            TCP.AddRule(_validTcpRangeRule);
             HTTP.AddRule(_validHttpRangeRule);
             TCP.AddRule(_tcpPortAvailableRule);
             HTTP.AddRule(_httpPortAvailableRule);
@@ -130,7 +130,7 @@ namespace InfusionServiceStatusWPF
                     return broken;
                 });
 
-            _validRangeRule = new SimpleRule("DataValue", "Must be between the range 14742 and 65535.",
+            _validTcpRangeRule = new SimpleRule("DataValue", "Must be between the range 14742 and 65535.",
                 (Object domainObject) =>
                 {
                     bool broken = false;
