@@ -657,16 +657,16 @@ namespace InfusionServiceStatusWPF
             {
                 for (int j = 0; j <= mssqlInstances.GetUpperBound(0); j++)
                 {
-                    string dbPath = string.Empty;
+                    string serverName = string.Empty;
                     if (!mssqlInstances[j].Equals("MSSQLSERVER", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        dbPath = string.Format("{0}\\{1}", Environment.MachineName, mssqlInstances[j]);
+                        serverName = string.Format("{0}\\{1}", Environment.MachineName, mssqlInstances[j]);
                     }
                     else
                     {
-                        dbPath = Environment.MachineName;
+                        serverName = Environment.MachineName;
                     }
-                    result.Add(dbPath);
+                    result.Add(serverName);
                 }
             }
             return result;
